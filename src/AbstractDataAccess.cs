@@ -411,7 +411,7 @@ namespace Velletec.Library.DataAccess
 							// Without explicit AcceptChanges the adapter leaves row states
 							// pending, so saving the same table twice in one transaction would
 							// send the same changes again.
-							if (this.Transaction.TransactionTables.Contains(new WeakReference(table)))
+							if (this.Transaction.TransactionTables.Exists(reference => reference.Target == table))
 							{
 								throw new TransactionException(string.Format("You can`t update data table {0} twice in one transaction. Use other table instead.", table.TableName));
 							}
