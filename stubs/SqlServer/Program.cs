@@ -447,7 +447,7 @@ sealed class Session(TcpClient client)
 				if (isQuery && s.Targets == null)
 				{
 					using var schemaReader = command.ExecuteReader(CommandBehavior.SchemaOnly | CommandBehavior.KeyInfo);
-					WriteColumns(tw, schemaReader.GetColumnSchema().Select(Column.From).ToList());
+					WriteColumns(tw, Columns(schemaReader, s));
 					Done(tw, doneToken, 0x10, 0xC1, 0);
 				}
 				return true;
@@ -457,7 +457,7 @@ sealed class Session(TcpClient client)
 			do
 			{
 				if (reader.FieldCount == 0) continue;
-				var columns = reader.GetColumnSchema().Select(Column.From).ToList();
+				var columns = Columns(reader, s);
 				if (reader.FieldCount == 1 && reader.GetDataTypeName(0) == "void") { while (reader.Read()) { } continue; }
 				hadResult = true;
 				long rows = 0;
@@ -501,6 +501,13 @@ sealed class Session(TcpClient client)
 			Done(tw, doneToken, 0x02, 0, 0);
 			return false;
 		}
+	}
+
+	static List<Column> Columns(NpgsqlDataReader reader, Statement s)
+	{
+		var columns = reader.GetColumnSchema().Select(Column.From).ToList();
+		foreach (var c in columns) { c.Name = s.Spelling(c.Name); c.BaseColumn = s.Spelling(c.BaseColumn); c.BaseTable = s.Spelling(c.BaseTable); }
+		return columns;
 	}
 
 	void Assign(string name, object value, Column column)

@@ -6,7 +6,7 @@ namespace SqlServerStandIn;
 enum T { Space, Word, Name, String, Number, Var, Symbol }
 
 /// <summary>A token; Line is the batch line (1-based) it starts on.</summary>
-sealed record Token(T Type, string Text, int Line)
+sealed record Token(T Type, string Text, int Line, string Original = null)
 {
 	public bool Is(string word) => (Type == T.Word || Type == T.Name) && string.Equals(Bare, word, StringComparison.OrdinalIgnoreCase);
 	public bool IsSym(string s) => Type == T.Symbol && Text == s;
@@ -24,10 +24,22 @@ sealed class Statement
 	public Statement Then, Else;       // IF
 	public List<Statement> Body;       // BEGIN ... END
 	public string Sql => string.Concat(Tokens.Select(t => t.Text));
+
+	/// <summary>
+	/// PostgreSQL folds names to lower case; a result column gets back the spelling the statement
+	/// gave it, or else the one its table was created with.
+	/// </summary>
+	public string Spelling(string name)
+	{
+		if (name == null) return null;
+		var written = Tokens.LastOrDefault(t => t.Original != null && string.Equals(t.Original, name, StringComparison.OrdinalIgnoreCase));
+		return written?.Original ?? (TSql.CreatedSpellings.TryGetValue(name.ToLowerInvariant(), out var created) ? created : name);
+	}
 }
 
 static class TSql
 {
+	public static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> CreatedSpellings = new();
 	static readonly string[] StatementStarts = { "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "DECLARE", "PRINT", "IF", "SET" };
 	static readonly Dictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase)
 	{
@@ -86,7 +98,7 @@ static class TSql
 					if (sql[i] == close) { if (i + 1 < sql.Length && sql[i + 1] == close) { name.Append(close); i += 2; } else { i++; break; } }
 					else name.Append(sql[i++]);
 				}
-				tokens.Add(new Token(T.Name, "\"" + name.ToString().ToLowerInvariant().Replace("\"", "\"\"") + "\"", line));
+				tokens.Add(new Token(T.Name, "\"" + name.ToString().ToLowerInvariant().Replace("\"", "\"\"") + "\"", line, name.ToString()));
 				line += Count(sql, start, i);
 				continue;
 			}
@@ -121,7 +133,7 @@ static class TSql
 				type = T.Symbol;
 			}
 			string text = sql.Substring(start, i - start);
-			tokens.Add(new Token(type, text, line));
+			tokens.Add(new Token(type, text, line, type == T.Word ? text : null));
 			line += Count(sql, start, i);
 		}
 		return tokens;
@@ -284,6 +296,7 @@ static class TSql
 			else if (t.IsSym(")")) level--;
 			else if (level == 0 && t.IsSym(";")) break;
 			else if (level == 0 && t.Is("ELSE") && t.Type == T.Word) break;
+			else if (level == 0 && t.Is("SET") && IsOption(tokens, i)) break; // KeyInfo's suffix follows the text on its line
 			else if (level == 0 && t.Type == T.Space && t.Text.Contains('\n'))
 			{
 				int next = NextSignificant(tokens, i);
@@ -295,9 +308,17 @@ static class TSql
 			if (level == 0 && t.Is("SET") && t.Type == T.Word) updateWithoutSet = false;
 		}
 		statement.Tokens = tokens.GetRange(first, i - first);
+		if (statement.Verb is "CREATE" or "ALTER")
+			foreach (var t in statement.Tokens.Where(t => t.Original != null)) CreatedSpellings[t.Original.ToLowerInvariant()] = t.Original;
 		ApplyTop(statement.Tokens);
 		FindTargets(statement);
 		return statement;
+	}
+
+	static bool IsOption(List<Token> tokens, int set)
+	{
+		int next = NextSignificant(tokens, set + 1);
+		return next < tokens.Count && (tokens[next].Is("FMTONLY") || tokens[next].Is("NO_BROWSETABLE"));
 	}
 
 	/// <summary>Rule 5: SELECT [DISTINCT] TOP n ... becomes SELECT [DISTINCT] ... LIMIT n at the same depth.</summary>
