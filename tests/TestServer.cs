@@ -13,7 +13,7 @@ namespace Velletec.Library.DataAccess.Tests
 
 		static TestServer()
 		{
-			Run("master", "IF NOT EXISTS (SELECT * FROM master..sysdatabases WHERE name = 'velletec_tests') CREATE DATABASE velletec_tests");
+			RunIn("master", "IF NOT EXISTS (SELECT * FROM master..sysdatabases WHERE name = 'velletec_tests') CREATE DATABASE velletec_tests");
 		}
 
 		public static DataAccessConfiguration Config()
@@ -21,20 +21,24 @@ namespace Velletec.Library.DataAccess.Tests
 			return DataAccessConfiguration.CreateForMSSQL(Host, Login, Password, Database);
 		}
 
-		/// <summary>Runs SQL of the test's own (setup and checks) straight through SqlClient.</summary>
-		public static object Run(string database, string sql)
+		/// <summary>Runs SQL of the test's own (setup and checks) straight through SqlClient; values are @p0, @p1, ...</summary>
+		public static object RunIn(string database, string sql, params object[] values)
 		{
 			using (SqlConnection connection = new SqlConnection(DataAccessConfiguration.CreateForMSSQL(Host, Login, Password, database).ConnectionString))
 			using (SqlCommand command = new SqlCommand(sql, connection))
 			{
+				for (int i = 0; i < values.Length; i++)
+				{
+					command.Parameters.AddWithValue("@p" + i, values[i]);
+				}
 				connection.Open();
 				return command.ExecuteScalar();
 			}
 		}
 
-		public static object Run(string sql)
+		public static object Run(string sql, params object[] values)
 		{
-			return Run(Database, sql);
+			return RunIn(Database, sql, values);
 		}
 	}
 }

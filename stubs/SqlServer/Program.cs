@@ -213,7 +213,7 @@ sealed class Session(TcpClient client)
 				arguments.Add($"\"{bare}\" => @{bare}");
 			}
 			var statement = new Statement { Verb = "SELECT", Line = 1 };
-			statement.Tokens.Add(new Token(T.Word, $"SELECT * FROM \"{name}\"({string.Join(", ", arguments)})", 1));
+			statement.Tokens = TSql.Tokenize($"SELECT * FROM \"{name}\"({string.Join(", ", arguments)})");
 			ok = RunSql(statement, tw, 0xFF, procedure);
 		}
 		FlushDone(tw, true);

@@ -232,10 +232,31 @@ static class TSql
 		return p.Type == T.Var || p.Type == T.Name || (p.Type == T.Word && !Keywords.Contains(p.Text));
 	}
 
+	static readonly System.Text.RegularExpressions.Regex TextPointer = new(
+		@"SELECT\s+@\w+\s*=\s*TEXTPTR\s*\(\s*(?<column>.+?)\s*\)\s+FROM\s+(?<table>.+?)\s+WHERE\s+(?<where>.+?)\s+(?<verb>READTEXT|UPDATETEXT)\s+\S+\s+@\w+\s+(?<offset>@\w+)\s+(?<size>@\w+)(\s+(?<data>@\w+))?\s*$",
+		System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+
+	/// <summary>
+	/// Rule 12: the TEXTPTR batches of READTEXT and UPDATETEXT become a substring and an overlay of the column
+	/// (an UPDATETEXT's null offset inserts at the end, its null size deletes to the end).
+	/// </summary>
+	public static string TextPointerBatch(string sql)
+	{
+		var m = TextPointer.Match(sql);
+		if (!m.Success) return sql;
+		string column = m.Groups["column"].Value, table = m.Groups["table"].Value, where = m.Groups["where"].Value;
+		string offset = m.Groups["offset"].Value, size = m.Groups["size"].Value;
+		if (m.Groups["verb"].Value.Equals("READTEXT", StringComparison.OrdinalIgnoreCase))
+			return $"SELECT substring({column} from {offset} + 1 for {size}) FROM {table} WHERE {where}";
+		string start = $"coalesce({offset}, octet_length({column}))";
+		return $"UPDATE {table} SET {column} = overlay({column} placing {m.Groups["data"].Value} from {start} + 1 " +
+			$"for coalesce({size}, octet_length({column}) - {start})) WHERE {where}";
+	}
+
 	/// <summary>Splits a batch into statements (rule 7), with IF/ELSE (rule 10), TOP (rule 5) and assignments (rule 8).</summary>
 	public static List<Statement> Parse(string sql)
 	{
-		var tokens = Rewrite(Tokenize(sql));
+		var tokens = Rewrite(Tokenize(TextPointerBatch(sql)));
 		var statements = new List<Statement>();
 		int i = 0;
 		while (true)
