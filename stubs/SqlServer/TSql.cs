@@ -239,9 +239,12 @@ static class TSql
 	/// <summary>
 	/// Rule 12: the TEXTPTR batches of READTEXT and UPDATETEXT become a substring and an overlay of the column
 	/// (an UPDATETEXT's null offset inserts at the end, its null size deletes to the end).
+	/// Rule 13: the batch that KILLs a database's sessions ends the PostgreSQL backends of that catalog.
 	/// </summary>
-	public static string TextPointerBatch(string sql)
+	public static string SpecialBatch(string sql)
 	{
+		if (sql.Contains("sysprocesses", StringComparison.OrdinalIgnoreCase) && sql.Contains("KILL", StringComparison.OrdinalIgnoreCase))
+			return "SELECT count(pg_terminate_backend(pid)) FROM pg_stat_activity WHERE application_name = lower(@DbName) AND pid <> pg_backend_pid()";
 		var m = TextPointer.Match(sql);
 		if (!m.Success) return sql;
 		string column = m.Groups["column"].Value, table = m.Groups["table"].Value, where = m.Groups["where"].Value;
@@ -256,7 +259,7 @@ static class TSql
 	/// <summary>Splits a batch into statements (rule 7), with IF/ELSE (rule 10), TOP (rule 5) and assignments (rule 8).</summary>
 	public static List<Statement> Parse(string sql)
 	{
-		var tokens = Rewrite(Tokenize(TextPointerBatch(sql)));
+		var tokens = Rewrite(Tokenize(SpecialBatch(sql)));
 		var statements = new List<Statement>();
 		int i = 0;
 		while (true)
