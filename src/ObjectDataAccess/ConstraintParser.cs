@@ -319,7 +319,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                 {
                     MemberMapping joinMemberMapping = joinMappingInfo.GetMappingForMember(joinClause.JoinMember, true, true);
                     string joinOperator = getOperatorString(joinClause.Operator);
-                    MappingInfo parentMappingInfo = MappingInfo.GetMappingInfo(joinClause.ParentType);
+                    MappingInfo parentMappingInfo = joinClause.ParentType == null ? mappingInfo : MappingInfo.GetMappingInfo(joinClause.ParentType);
                     MemberMapping parentMemberMapping = parentMappingInfo.GetMappingForMember(joinClause.ParentMember, true, true);
                     string parentAlias = currentTableAlias;
                     if (!string.IsNullOrEmpty(joinClause.ParentAlias))
