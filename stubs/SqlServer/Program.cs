@@ -318,9 +318,6 @@ sealed class Session(TcpClient client)
 				var branch = value is true ? s.Then : s.Else;
 				return branch == null || Execute(branch, tw, doneToken);
 			}
-			case "BEGIN":
-				foreach (var statement in s.Body) if (!Execute(statement, tw, doneToken)) return false;
-				return true;
 			case "SET" when s.Targets == null:
 				// Rule 8: FMTONLY and NO_BROWSETABLE are session flags; other options have no effect.
 				if (words.Count >= 3)
@@ -342,8 +339,6 @@ sealed class Session(TcpClient client)
 				tw.Message(0xAB, 0, 1, 0, value as string ?? "", s.Line);
 				return true;
 			}
-			case "DECLARE":
-				return Declare(s, tw, doneToken);
 			case "CREATE" when words.Count > 2 && words[1].Is("DATABASE"):
 				return RunSql(Replace(s, $"CREATE SCHEMA {words[2].Text}"), tw, doneToken);
 			case "ALTER" when words.Count > 1 && words[1].Is("DATABASE"):
@@ -360,49 +355,6 @@ sealed class Session(TcpClient client)
 		var statement = new Statement { Verb = s.Verb, Line = s.Line };
 		statement.Tokens.Add(new Token(T.Word, sql, s.Line));
 		return statement;
-	}
-
-	/// <summary>DECLARE @a type [= value], ...: variables of the batch.</summary>
-	bool Declare(Statement s, TokenWriter tw, byte doneToken)
-	{
-		var parts = new List<List<Token>> { new() };
-		int depth = 0;
-		foreach (var t in s.Tokens.Skip(1))
-		{
-			if (t.IsSym("(")) depth++;
-			else if (t.IsSym(")")) depth--;
-			if (depth == 0 && t.IsSym(",")) parts.Add(new List<Token>());
-			else parts[^1].Add(t);
-		}
-		foreach (var part in parts)
-		{
-			var words = part.Where(t => t.Type != T.Space).ToList();
-			if (words.Count < 2 || words[0].Type != T.Var) continue;
-			string name = words[0].Text.TrimStart('@');
-			string type = words[1].Text.ToLowerInvariant();
-			var variable = new RpcParameter
-			{
-				Name = words[0].Text, Value = DBNull.Value,
-				DbType = type switch
-				{
-					"int" or "integer" => NpgsqlDbType.Integer, "smallint" => NpgsqlDbType.Smallint, "bigint" => NpgsqlDbType.Bigint,
-					"boolean" => NpgsqlDbType.Boolean, "uuid" => NpgsqlDbType.Uuid, "timestamp" => NpgsqlDbType.Timestamp,
-					"bytea" => NpgsqlDbType.Bytea, "float" or "real" => NpgsqlDbType.Double, "numeric" or "decimal" => NpgsqlDbType.Numeric,
-					_ => NpgsqlDbType.Text,
-				},
-			};
-			variables[name] = variable;
-			int equals = part.FindIndex(t => t.IsSym("="));
-			if (equals >= 0)
-			{
-				var expression = new Statement { Verb = "SELECT", Line = s.Line };
-				expression.Tokens.Add(new Token(T.Word, "SELECT ", s.Line));
-				expression.Tokens.AddRange(part.Skip(equals + 1));
-				variable.Value = Scalar(expression, tw, doneToken, out bool ok) ?? DBNull.Value;
-				if (!ok) return false;
-			}
-		}
-		return true;
 	}
 
 	object Scalar(Statement s, TokenWriter tw, byte doneToken, out bool ok)

@@ -22,7 +22,6 @@ sealed class Statement
 	public int Line;
 	public List<string> Targets;       // SELECT @a = ..., SET @a = ...: the assigned variables
 	public Statement Then, Else;       // IF
-	public List<Statement> Body;       // BEGIN ... END
 	public string Sql => string.Concat(Tokens.Select(t => t.Text));
 
 	/// <summary>
@@ -215,7 +214,6 @@ static class TSql
 				}
 			}
 			if (t.Is("LIKE") && t.Type == T.Word) { output.Add(t with { Text = "ILIKE" }); continue; }
-			if (t.Is("ISNULL") && t.Type == T.Word) { output.Add(t with { Text = "COALESCE" }); continue; }
 			output.Add(t);
 		}
 		return output;
@@ -294,19 +292,6 @@ static class TSql
 			{
 				i = next + 1;
 				statement.Else = ParseStatement(tokens, ref i);
-			}
-			return statement;
-		}
-		if (statement.Verb == "BEGIN")
-		{
-			// BEGIN ... END: the statements of the block run in turn.
-			i++;
-			statement.Body = new List<Statement>();
-			while (true)
-			{
-				int next = NextSignificant(tokens, i);
-				if (next >= tokens.Count || tokens[next].Is("END")) { i = next + 1; break; }
-				statement.Body.Add(ParseStatement(tokens, ref i));
 			}
 			return statement;
 		}

@@ -75,7 +75,6 @@ sealed class TokenWriter
 
 	public TokenWriter() { W = new BinaryWriter(buffer, Encoding.Unicode); }
 	public byte[] ToArray() => buffer.ToArray();
-	public long Length => buffer.Length;
 
 	public void BVarChar(string s) { s ??= ""; W.Write((byte)s.Length); W.Write(Encoding.Unicode.GetBytes(s)); }
 	public void UsVarChar(string s) { s ??= ""; W.Write((ushort)s.Length); W.Write(Encoding.Unicode.GetBytes(s)); }
@@ -130,14 +129,14 @@ sealed class Column
 	public int Length;  // characters for NVarChar
 	public byte Precision, Scale;
 	public bool Nullable = true, Identity, IsKey, IsExpression;
-	public string BaseSchema, BaseTable, BaseColumn;
+	public string BaseTable, BaseColumn;
 
 	public static Column From(NpgsqlDbColumn c)
 	{
 		var column = new Column { Name = c.ColumnName, Nullable = c.AllowDBNull != false, Identity = c.IsAutoIncrement == true, IsKey = c.IsKey == true };
 		if (c.BaseTableName != null && c.BaseColumnName != null)
 		{
-			column.BaseSchema = c.BaseSchemaName; column.BaseTable = c.BaseTableName; column.BaseColumn = c.BaseColumnName;
+			column.BaseTable = c.BaseTableName; column.BaseColumn = c.BaseColumnName;
 		}
 		else column.IsExpression = true;
 		string type = c.DataTypeName ?? "text";
