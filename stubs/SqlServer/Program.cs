@@ -294,8 +294,7 @@ sealed class Session(TcpClient client)
 		try { statements = TSql.Parse(sql); }
 		catch (Exception e)
 		{
-			tw.Message(0xAA, 102, 1, 15, "Incorrect syntax: " + e.Message, 1);
-			Done(tw, doneToken, 0x02, 0, 0);
+			Fail(tw, doneToken, () => tw.Message(0xAA, 102, 1, 15, "Incorrect syntax: " + e.Message, 1));
 			return false;
 		}
 		foreach (var statement in statements)
@@ -310,10 +309,7 @@ sealed class Session(TcpClient client)
 		{
 			case "IF":
 			{
-				var condition = new Statement { Verb = "SELECT", Line = s.Line };
-				condition.Tokens.Add(new Token(T.Word, "SELECT ", s.Line));
-				condition.Tokens.AddRange(s.Tokens);
-				object value = Scalar(condition, tw, doneToken, out bool ok);
+				object value = Scalar(Select(s, "SELECT ", s.Tokens, ""), tw, doneToken, out bool ok);
 				if (!ok) return false;
 				var branch = value is true ? s.Then : s.Else;
 				return branch == null || Execute(branch, tw, doneToken);
@@ -329,11 +325,7 @@ sealed class Session(TcpClient client)
 				return true;
 			case "PRINT":
 			{
-				var expression = new Statement { Verb = "SELECT", Line = s.Line };
-				expression.Tokens.Add(new Token(T.Word, "SELECT (", s.Line));
-				expression.Tokens.AddRange(s.Tokens.Skip(1));
-				expression.Tokens.Add(new Token(T.Word, ")::text", s.Line));
-				object value = Scalar(expression, tw, doneToken, out bool ok);
+				object value = Scalar(Select(s, "SELECT (", s.Tokens.Skip(1), ")::text"), tw, doneToken, out bool ok);
 				if (!ok) return false;
 				FlushDone(tw, true);
 				tw.Message(0xAB, 0, 1, 0, value as string ?? "", s.Line);
@@ -348,6 +340,16 @@ sealed class Session(TcpClient client)
 			default:
 				return RunSql(s, tw, doneToken);
 		}
+	}
+
+	/// <summary>A SELECT that evaluates an IF's condition or a PRINT's expression.</summary>
+	static Statement Select(Statement s, string prefix, IEnumerable<Token> tokens, string suffix)
+	{
+		var statement = new Statement { Verb = "SELECT", Line = s.Line };
+		statement.Tokens.Add(new Token(T.Word, prefix, s.Line));
+		statement.Tokens.AddRange(tokens);
+		statement.Tokens.Add(new Token(T.Word, suffix, s.Line));
+		return statement;
 	}
 
 	static Statement Replace(Statement s, string sql)
@@ -368,9 +370,7 @@ sealed class Session(TcpClient client)
 		catch (PostgresException e)
 		{
 			ok = false;
-			FlushDone(tw, true);
-			Error(tw, e, s.Line, s.Sql);
-			Done(tw, doneToken, 0x02, 0, 0);
+			Fail(tw, doneToken, () => Error(tw, e, s.Line, s.Sql));
 			return null;
 		}
 	}
@@ -409,8 +409,8 @@ sealed class Session(TcpClient client)
 			do
 			{
 				if (reader.FieldCount == 0) continue;
-				var columns = Columns(reader, s);
 				if (reader.FieldCount == 1 && reader.GetDataTypeName(0) == "void") { while (reader.Read()) { } continue; }
+				var columns = Columns(reader, s);
 				hadResult = true;
 				long rows = 0;
 				if (s.Targets != null)
@@ -445,14 +445,23 @@ sealed class Session(TcpClient client)
 		}
 		catch (PostgresException e)
 		{
-			FlushDone(tw, true);
-			if (procedure != null && e.SqlState == "42883")
-				tw.Message(0xAA, 2812, 62, 16, $"Could not find stored procedure '{procedure}'.", 1);
-			else
-				Error(tw, e, s.Line, s.Sql);
-			Done(tw, doneToken, 0x02, 0, 0);
+			Fail(tw, doneToken, () =>
+			{
+				if (procedure != null && e.SqlState == "42883")
+					tw.Message(0xAA, 2812, 62, 16, $"Could not find stored procedure '{procedure}'.", 1);
+				else
+					Error(tw, e, s.Line, s.Sql);
+			});
 			return false;
 		}
+	}
+
+	/// <summary>A failed statement: its ERROR token, then a DONE with DONE_ERROR.</summary>
+	void Fail(TokenWriter tw, byte doneToken, Action writeError)
+	{
+		FlushDone(tw, true);
+		writeError();
+		Done(tw, doneToken, 0x02, 0, 0);
 	}
 
 	static List<Column> Columns(NpgsqlDataReader reader, Statement s)
