@@ -31,6 +31,13 @@ namespace Velletec.Library.DataAccess.Tests
 		public void InitializeObject() { Initialized = true; }
 	}
 
+	// Key and member in public fields.
+	public class Tag
+	{
+		public int Id;
+		public string Label;
+	}
+
 	public class Employee : Person
 	{
 		public decimal? Salary { get; set; }
@@ -80,6 +87,12 @@ namespace Velletec.Library.DataAccess.Tests
       <join column='CityId' type='Velletec.Library.DataAccess.Tests.City'/>
     </joins>
   </type>
+  <type name='Velletec.Library.DataAccess.Tests.Tag' tableName='j10_tag' primaryKeyMember='Id'>
+    <mappings>
+      <mapping member='Id' column='Id' dbType='Int32'/>
+      <mapping member='Label' column='Label' dbType='String' size='50'/>
+    </mappings>
+  </type>
   <type name='Velletec.Library.DataAccess.Tests.Employee' extends='Velletec.Library.DataAccess.Tests.Person'>
     <mappings>
       <mapping member='Salary' column='Salary' dbType='Decimal'/>
@@ -102,10 +115,11 @@ namespace Velletec.Library.DataAccess.Tests
 
 		public ObjectTests()
 		{
-			TestServer.Run("DROP TABLE IF EXISTS j10_person; DROP TABLE IF EXISTS j10_city");
+			TestServer.Run("DROP TABLE IF EXISTS j10_person; DROP TABLE IF EXISTS j10_city; DROP TABLE IF EXISTS j10_tag");
 			TestServer.Run("CREATE TABLE j10_city (Id int NOT NULL PRIMARY KEY, Name nvarchar(50) NULL)");
 			TestServer.Run("CREATE TABLE j10_person (Id int NOT NULL PRIMARY KEY, Name nvarchar(50) NULL, Age int NULL, CityId int NULL, " +
 				"Created datetime NULL DEFAULT (getdate()), Salary decimal(10, 2) NULL)");
+			TestServer.Run("CREATE TABLE j10_tag (Id int NOT NULL PRIMARY KEY, Label nvarchar(50) NULL)");
 		}
 
 		void AddPeople()
@@ -157,6 +171,15 @@ namespace Velletec.Library.DataAccess.Tests
 			Assert.Equal(1, access.Delete<Person>(2));
 			Assert.Equal(0, access.CountAll<Person>());
 			Assert.Equal(0, access.CountAll<City>());
+		}
+
+		[Fact]
+		public void PublicFields_AreInsertedReadAndDeleted()
+		{
+			Assert.Equal(1, access.Insert(new Tag { Id = 1, Label = "red" }));
+			Assert.Equal("red", access.GetById<Tag>(1).Label);
+			Assert.Equal(1, access.Delete(new Tag { Id = 1 }));
+			Assert.Equal(0, access.CountAll<Tag>());
 		}
 
 		[Fact]

@@ -187,7 +187,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
             {
                 // If no such field exists GetField returns null, and the NullReferenceException on
                 // GetValue sends control to the property lookup.
-                primaryKey = objectType.GetField(mi.PrimaryKeyMember, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
+                primaryKey = objectType.GetField(mi.PrimaryKeyMember, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
             }
             catch
             {

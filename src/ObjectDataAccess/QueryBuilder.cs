@@ -209,9 +209,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
         #region " PRIVATE METHODS "
 
         /// <summary>
-        /// Fills values into a cloned collection by parameter name. Public fields are scanned here
-        /// but not in createParmeters, so their parameters must already exist in the clone to be
-        /// set.
+        /// Fills values into a cloned collection by parameter name.
         /// </summary>
         private static void fillParmeters(MappingInfo mappingInfo, object obj, ParameterCollection parameters)
         {
@@ -245,7 +243,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
         }
 
         /// <summary>
-        /// Collects the mapped non-public fields first, then the properties, keeping columnNames,
+        /// Collects the mapped fields first, then the properties, keeping columnNames,
         /// parameterNames and the collection in the same order. idIndex is the position of the
         /// primary key member, or -1 when none is found.
         /// </summary>
@@ -256,7 +254,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
             columnNames = new List<string>();
             parameterNames = new List<string>();
             idIndex = -1;
-            FieldInfo[] fields = obj.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo[] fields = obj.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
             for (int i = 0; i < fields.Length; i++)
             {
                 FieldInfo fieldInfo = fields[i];
