@@ -285,6 +285,11 @@ namespace Velletec.Library.DataAccess.Tests
 			Assert.Equal(new[] { 3, 2 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byName, 0, 2))));
 			Assert.Equal(new[] { 1, 4 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byName, 2, 5,
 				Constraint.Create(BinaryOperator.NotEqual, "Name", "Zed")))));
+			// Cid's Age is NULL, which sorts lowest.
+			Dictionary<string, OrderDirections> byAge = new Dictionary<string, OrderDirections> { { "Age", OrderDirections.Asc } };
+			Assert.Equal(new[] { 1, 2 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byAge, 1, 2))));
+			byAge["Age"] = OrderDirections.Desc;
+			Assert.Equal(new[] { 4, 2, 1, 3 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byAge))));
 
 			Constraint withPeople = Constraint.CreateJoin(typeof(Person), null);
 			Assert.Equal(3, access.GetAllByCriteria<City>(Constraint.CreateRoot(withPeople)).Count);

@@ -157,7 +157,7 @@ static class TSql
 		return i;
 	}
 
-	/// <summary>Rules 1 to 4 and 6: names, types, 0x literals, count(*), LIKE.</summary>
+	/// <summary>Rules 1 to 4 and 6: names, types, 0x literals, count(*), LIKE; and NULLs sort lowest, as on SQL Server.</summary>
 	public static List<Token> Rewrite(List<Token> input)
 	{
 		var output = new List<Token>();
@@ -214,6 +214,7 @@ static class TSql
 				}
 			}
 			if (t.Is("LIKE") && t.Type == T.Word) { output.Add(t with { Text = "ILIKE" }); continue; }
+			if ((t.Is("ASC") || t.Is("DESC")) && t.Type == T.Word) { output.Add(t with { Text = t.Is("ASC") ? "ASC NULLS FIRST" : "DESC NULLS LAST" }); continue; }
 			output.Add(t);
 		}
 		return output;
