@@ -203,7 +203,7 @@ sealed class Session(TcpClient client)
 		}
 		else
 		{
-			// Rule 14: a stored procedure is a PostgreSQL function with named arguments.
+			// A stored procedure is a PostgreSQL function with named arguments.
 			string name = procedure.Split('.').Last().Trim('[', ']').ToLowerInvariant();
 			var arguments = new List<string>();
 			foreach (var p in parameters)
@@ -314,8 +314,8 @@ sealed class Session(TcpClient client)
 				var branch = value is true ? s.Then : s.Else;
 				return branch == null || Execute(branch, tw, doneToken);
 			}
-			case "SET" when s.Targets == null:
-				// Rule 8: FMTONLY and NO_BROWSETABLE are session flags; other options have no effect.
+			case "SET":
+				// FMTONLY and NO_BROWSETABLE are session flags; other options have no effect.
 				if (words.Count >= 3)
 				{
 					bool on = words[^1].Is("ON");
@@ -392,7 +392,7 @@ sealed class Session(TcpClient client)
 		try
 		{
 			using var command = CreateCommand(s);
-			bool isQuery = s.Verb is "SELECT" or "WITH" or "(";
+			bool isQuery = s.Verb == "SELECT";
 			if (fmtOnly)
 			{
 				// FMTONLY: the columns of a query, run nothing.
@@ -419,7 +419,7 @@ sealed class Session(TcpClient client)
 					while (reader.Read())
 					{
 						rows++;
-						for (int i = 0; i < s.Targets.Count; i++) Assign(s.Targets[i], reader.GetValue(i), columns[i]);
+						for (int i = 0; i < s.Targets.Count; i++) variables[s.Targets[i]].Value = reader.GetValue(i);
 					}
 					Done(tw, doneToken, 0x10, 0xC1, rows);
 					continue;
@@ -469,13 +469,6 @@ sealed class Session(TcpClient client)
 		var columns = reader.GetColumnSchema().Select(Column.From).ToList();
 		foreach (var c in columns) { c.Name = s.Spelling(c.Name); c.BaseColumn = s.Spelling(c.BaseColumn); c.BaseTable = s.Spelling(c.BaseTable); }
 		return columns;
-	}
-
-	void Assign(string name, object value, Column column)
-	{
-		if (!variables.TryGetValue(name, out var variable))
-			variables[name] = variable = new RpcParameter { Name = "@" + name, Column = column, DbType = NpgsqlDbType.Text };
-		variable.Value = value;
 	}
 
 	void WriteColumns(TokenWriter tw, List<Column> columns)

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft SQL Server: turns T-SQL into PostgreSQL statements (../../shared/sqlserver-standin.md).
+// Stand-in for Microsoft SQL Server: turns T-SQL into PostgreSQL statements (README: The SQL Server stand-in).
 using System.Text;
 
 namespace SqlServerStandIn;
@@ -20,7 +20,7 @@ sealed class Statement
 	public string Verb = "";           // first word, upper case: SELECT, INSERT, SET, IF, PRINT, ...
 	public List<Token> Tokens = new(); // translated tokens
 	public int Line;
-	public List<string> Targets;       // SELECT @a = ..., SET @a = ...: the assigned variables
+	public List<string> Targets;       // SELECT @a = ...: the assigned variables
 	public Statement Then, Else;       // IF
 	public string Sql => string.Concat(Tokens.Select(t => t.Text));
 
@@ -39,7 +39,7 @@ sealed class Statement
 static class TSql
 {
 	public static readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> CreatedSpellings = new();
-	static readonly string[] StatementStarts = { "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "DECLARE", "PRINT", "IF", "SET" };
+	static readonly string[] StatementStarts = { "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "PRINT", "IF", "SET" };
 	static readonly Dictionary<string, string> Types = new(StringComparer.OrdinalIgnoreCase)
 	{
 		["nvarchar"] = "varchar", ["varchar"] = "varchar", ["nchar"] = "char", ["ntext"] = "text",
@@ -157,7 +157,7 @@ static class TSql
 		return i;
 	}
 
-	/// <summary>Rules 1 to 4 and 6: names, types, 0x literals, count(*), LIKE; and NULLs sort lowest, as on SQL Server.</summary>
+	/// <summary>Names, types, 0x literals, count(*), LIKE, and ORDER BY's NULLs, which sort lowest as on SQL Server.</summary>
 	public static List<Token> Rewrite(List<Token> input)
 	{
 		var output = new List<Token>();
@@ -236,9 +236,9 @@ static class TSql
 		System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
 
 	/// <summary>
-	/// Rule 12: the TEXTPTR batches of READTEXT and UPDATETEXT become a substring and an overlay of the column
+	/// The TEXTPTR batches of READTEXT and UPDATETEXT become a substring and an overlay of the column
 	/// (an UPDATETEXT's null offset inserts at the end, its null size deletes to the end).
-	/// Rule 13: the batch that KILLs a database's sessions ends the PostgreSQL backends of that catalog.
+	/// The batch that KILLs a database's sessions ends the PostgreSQL backends of that catalog.
 	/// </summary>
 	public static string SpecialBatch(string sql)
 	{
@@ -255,7 +255,7 @@ static class TSql
 			$"for coalesce({size}, octet_length({column}) - {start})) WHERE {where}";
 	}
 
-	/// <summary>Splits a batch into statements (rule 7), with IF/ELSE (rule 10), TOP (rule 5) and assignments (rule 8).</summary>
+	/// <summary>Splits a batch into statements, with IF/ELSE, TOP and assignments.</summary>
 	public static List<Statement> Parse(string sql)
 	{
 		var tokens = Rewrite(Tokenize(SpecialBatch(sql)));
@@ -331,7 +331,7 @@ static class TSql
 		return next < tokens.Count && (tokens[next].Is("FMTONLY") || tokens[next].Is("NO_BROWSETABLE"));
 	}
 
-	/// <summary>Rule 5: SELECT [DISTINCT] TOP n ... becomes SELECT [DISTINCT] ... LIMIT n at the same depth.</summary>
+	/// <summary>SELECT [DISTINCT] TOP n ... becomes SELECT [DISTINCT] ... LIMIT n at the same depth.</summary>
 	static void ApplyTop(List<Token> tokens)
 	{
 		var pending = new Dictionary<int, string>();
@@ -364,7 +364,7 @@ static class TSql
 		if (pending.Remove(0, out var last)) tokens.Add(new Token(T.Word, " LIMIT " + last, 0));
 	}
 
-	/// <summary>Rule 8: SELECT @a = x, @b = y ... becomes SELECT x AS "a", y AS "b" ...; SET @a = x becomes SELECT x AS "a".</summary>
+	/// <summary>SELECT @a = x, @b = y ... becomes SELECT x AS "a", y AS "b" ...</summary>
 	static void FindTargets(Statement statement)
 	{
 		var tokens = statement.Tokens;
@@ -372,7 +372,7 @@ static class TSql
 		if (first + 1 >= tokens.Count || tokens[first].Type != T.Var) return;
 		int eq = NextSignificant(tokens, first + 1);
 		if (eq >= tokens.Count || !tokens[eq].IsSym("=")) return;
-		if (statement.Verb != "SELECT" && statement.Verb != "SET") return;
+		if (statement.Verb != "SELECT") return;
 		statement.Targets = new List<string>();
 		var output = new List<Token> { new Token(T.Word, "SELECT", tokens[0].Line) };
 		int depth = 0;

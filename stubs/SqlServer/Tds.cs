@@ -77,7 +77,6 @@ sealed class TokenWriter
 	public byte[] ToArray() => buffer.ToArray();
 
 	public void BVarChar(string s) { s ??= ""; W.Write((byte)s.Length); W.Write(Encoding.Unicode.GetBytes(s)); }
-	public void UsVarChar(string s) { s ??= ""; W.Write((ushort)s.Length); W.Write(Encoding.Unicode.GetBytes(s)); }
 
 	/// <summary>A token with a u16 length: the body is written by fill.</summary>
 	public void WithLength(byte token, Action<BinaryWriter> fill)
