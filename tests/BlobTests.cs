@@ -23,7 +23,7 @@ namespace Velletec.Library.DataAccess.Tests
 
 		static BlobAccessConfiguration Normal()
 		{
-			TestServer.Run("IF NOT EXISTS (SELECT * FROM information_schema.tables WHERE table_name = 'j6_files') CREATE TABLE j6_files (Id uniqueidentifier NOT NULL PRIMARY KEY, Name nvarchar(50) NULL, Data image NULL)");
+			TestServer.Run("IF NOT EXISTS (SELECT * FROM information_schema.tables WHERE table_name = @p0) CREATE TABLE j6_files (Id uniqueidentifier NOT NULL PRIMARY KEY, Name nvarchar(50) NULL, Data image NULL)", "j6_files");
 			BlobAccessConfiguration config = BlobAccessConfiguration.CreateNormal(TestServer.Config(), "j6_files", "Id", "Data");
 			config.ChunkSize = 64;
 			return config;

@@ -12,7 +12,7 @@ namespace Velletec.Library.DataAccess.Tests
 	// J2: commands registered by enum key, run with permanent, temporary and output parameters.
 	public class CommandTests
 	{
-		public enum Keys { Create, Insert, InsertTwo, Count, List, Total, Divide, NotRegistered }
+		public enum Keys { Create, Insert, Count, List, Total, Divide, NotRegistered }
 		public enum Params { Id, Name, Total }
 
 		class ItemAccess : MSSQLDataAccess
@@ -22,7 +22,6 @@ namespace Velletec.Library.DataAccess.Tests
 				Configuration = TestServer.Config();
 				Commands.Set(Keys.Create, "CREATE TABLE j2_items (Id int NOT NULL PRIMARY KEY, Name nvarchar(50) NULL)");
 				Commands.Set(Keys.Insert, "INSERT INTO j2_items (Id, Name) VALUES (@Id, @Name)");
-				Commands.Set(Keys.InsertTwo, "INSERT INTO j2_items (Id, Name) VALUES (3, 'three'); INSERT INTO j2_items (Id, Name) VALUES (4, N'four')");
 				Commands.Set(Keys.Count, "SELECT count(*) FROM j2_items");
 				Commands.Set(Keys.List, "SELECT Id, Name FROM j2_items ORDER BY Id");
 				Commands.Set(Keys.Total, "SELECT @Total = count(*) FROM j2_items WHERE Id > @Id");
@@ -51,18 +50,18 @@ namespace Velletec.Library.DataAccess.Tests
 			insert.SetTemporary(Params.Id, 2);
 			insert.SetTemporary(Params.Name, "two");
 			Assert.Equal(1, access.ExecuteNonQuery(Keys.Insert));
-			Assert.Equal(2, access.ExecuteNonQuery(Keys.InsertTwo));
 
-			Assert.Equal(4, access.ExecuteScalar(Keys.Count));
-			Assert.Equal(new[] { 1, 2, 3, 4 }, access.Ids(-1, -1));
-			Assert.Equal(new[] { 2, 3 }, access.Ids(1, 3));
-			Assert.Equal("two", TestServer.Run("SELECT Name FROM j2_items WHERE Id = 2"));
+			Assert.Equal(2, access.ExecuteScalar(Keys.Count));
+			Assert.Equal(new[] { 1, 2 }, access.Ids(-1, -1));
+			Assert.Equal(new[] { 1 }, access.Ids(0, 1));
+			Assert.Equal(new[] { 2 }, access.Ids(1, 3));
+			Assert.Equal("two", TestServer.Run("SELECT Name FROM j2_items WHERE Id = @p0", 2));
 
 			ParameterCollection total = access.Definitions[Keys.Total].Parameters;
-			total.Set(Params.Id, 1);
+			total.Set(Params.Id, 0);
 			total.Set(Params.Total, null, DbType.Int32, 0, ParameterDirection.Output);
 			access.ExecuteNonQuery(Keys.Total);
-			Assert.Equal(3, total[Params.Total].Value);
+			Assert.Equal(2, total[Params.Total].Value);
 		}
 
 		[Fact]

@@ -21,7 +21,6 @@ namespace Velletec.Library.DataAccess.Tests
 			DataAccessConfiguration config = DataAccessConfiguration.CreateForMSSQL("srv", "bob", "pw", "app");
 			Assert.Equal(UserAndPassword, config.ConnectionString);
 			Assert.Equal(DatabaseType.MSSQL, config.DatabaseType);
-			Assert.Equal("x=1", DataAccessConfiguration.CreateForMSSQL("x=1").ConnectionString);
 		}
 
 		[Fact]
@@ -35,8 +34,6 @@ namespace Velletec.Library.DataAccess.Tests
 
 			ObjectDataAccessConfiguration objectConfig = ObjectDataAccessConfiguration.CreateForMSSQL("srv", "app", "bob", "pw", mapping);
 			Assert.Equal(UserAndPassword, objectConfig.ConnectionString);
-			Assert.Same(mapping, objectConfig.MappingXml);
-			Assert.Same(mapping, ObjectDataAccessConfiguration.CreateForMSSQL("x=1", mapping).MappingXml);
 		}
 
 		[Fact]

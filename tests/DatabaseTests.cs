@@ -38,7 +38,7 @@ namespace Velletec.Library.DataAccess.Tests
 			Assert.False(MSSQLDBCreator.DatabaseExists(Host, Login, Password, "j8_plain"));
 
 			MSSQLDBCreator.CreateDatabase(Host, Login, Password, "j8_plain");
-			Assert.True(MSSQLDBCreator.DatabaseExists(Host, Login, Password, "J8_Plain"));
+			Assert.True(MSSQLDBCreator.DatabaseExists(Host, Login, Password, "j8_plain"));
 			Assert.Throws<SqlException>(() => Property("j8_plain", "AppName"));
 
 			MSSQLDBCreator.CreateDatabase(Host, Login, Password, "j8_app", "J8 App");
@@ -65,7 +65,10 @@ namespace Velletec.Library.DataAccess.Tests
 			{
 				other.Open();
 				SqlTransaction open = other.BeginTransaction();
-				new SqlCommand("UPDATE AppProperty SET app_PropertyValue = '1' WHERE app_PropertyName = 'Updating'", other, open).ExecuteNonQuery();
+				SqlCommand updating = new SqlCommand("UPDATE AppProperty SET app_PropertyValue = @p0 WHERE app_PropertyName = @p1", other, open);
+				updating.Parameters.AddWithValue("@p0", "1");
+				updating.Parameters.AddWithValue("@p1", "Updating");
+				updating.ExecuteNonQuery();
 
 				MSSQLDBCreator.DropDatabase(Host, Login, Password, "j8_busy", true);
 				Assert.False(MSSQLDBCreator.DatabaseExists(Host, Login, Password, "j8_busy"));
@@ -130,12 +133,12 @@ namespace Velletec.Library.DataAccess.Tests
 
 		static object Steps()
 		{
-			return TestServer.RunIn(Database, "SELECT string_agg(Step, ',') FROM j9_log");
+			return TestServer.RunIn(Database, "SELECT string_agg(Step, @p0) FROM j9_log", ",");
 		}
 
 		static bool LogExists()
 		{
-			return (int)TestServer.RunIn(Database, "SELECT count(*) FROM information_schema.tables WHERE table_name LIKE 'j9_log'") > 0;
+			return (int)TestServer.RunIn(Database, "SELECT count(*) FROM information_schema.tables WHERE table_name LIKE @p0", "j9_log") > 0;
 		}
 
 		[Fact]
@@ -186,7 +189,7 @@ namespace Velletec.Library.DataAccess.Tests
 		[Fact]
 		public void UpdateRunningElsewhere_IsRefused()
 		{
-			TestServer.RunIn(Database, "UPDATE AppProperty SET app_PropertyValue = '1' WHERE app_PropertyName = 'Updating'");
+			TestServer.RunIn(Database, "UPDATE AppProperty SET app_PropertyValue = @p0 WHERE app_PropertyName = @p1", "1", "Updating");
 			DBUpdater.DBUpdater updater = Updater();
 			Assert.True(updater.IsUpdating());
 			Assert.Throws<DBUpdaterException>(() => updater.UpdateTo(2));

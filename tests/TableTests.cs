@@ -59,7 +59,7 @@ namespace Velletec.Library.DataAccess.Tests
 		{
 			TestServer.Run("DROP TABLE IF EXISTS j3_items");
 			TestServer.Run("CREATE TABLE j3_items (Id int NOT NULL PRIMARY KEY, Name nvarchar(50) NULL, Amount int NULL)");
-			TestServer.Run("INSERT INTO j3_items VALUES (1, 'one', 10); INSERT INTO j3_items VALUES (2, 'two', 20); INSERT INTO j3_items VALUES (3, 'three', 30)");
+			TestServer.Run("INSERT INTO j3_items VALUES (@p0, @p1, @p2), (@p3, @p4, @p5), (@p6, @p7, @p8)", 1, "one", 10, 2, "two", 20, 3, "three", 30);
 		}
 
 		public void Dispose()
@@ -69,7 +69,7 @@ namespace Velletec.Library.DataAccess.Tests
 
 		static string Names()
 		{
-			return (string)TestServer.Run("SELECT string_agg(Name, ',' ORDER BY Id) FROM j3_items");
+			return (string)TestServer.Run("SELECT string_agg(Name, @p0 ORDER BY Id) FROM j3_items", ",");
 		}
 
 		[Fact]
@@ -89,10 +89,10 @@ namespace Velletec.Library.DataAccess.Tests
 			Assert.Equal(3, access.UpdateTable(table));
 			Assert.Equal("one,TWO,four", Names());
 
-			TestServer.Run("INSERT INTO j3_items VALUES (5, 'five', 5)");
+			TestServer.Run("INSERT INTO j3_items VALUES (@p0, @p1, @p2)", 5, "five", 5);
 			access.Fill(table);
 			Assert.Equal(4, table.Rows.Count);
-			TestServer.Run("DELETE FROM j3_items WHERE Id = 1");
+			TestServer.Run("DELETE FROM j3_items WHERE Id = @p0", 1);
 			access.Refill(table);
 			Assert.Equal(3, table.Rows.Count);
 			access.Refill(table, Keys.Small);

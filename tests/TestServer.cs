@@ -13,7 +13,7 @@ namespace Velletec.Library.DataAccess.Tests
 
 		static TestServer()
 		{
-			RunIn("master", "IF NOT EXISTS (SELECT * FROM master..sysdatabases WHERE name = 'velletec_tests') CREATE DATABASE velletec_tests");
+			RunIn("master", "IF NOT EXISTS (SELECT * FROM master..sysdatabases WHERE name = @p0) CREATE DATABASE velletec_tests", Database);
 		}
 
 		public static DataAccessConfiguration Config()

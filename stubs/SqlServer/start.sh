@@ -10,7 +10,7 @@ version=$(ls /usr/lib/postgresql | sort -n | tail -n 1)
 pg_lsclusters -h | grep -q "^$version main .*online" || pg_ctlcluster "$version" main start
 as_postgres() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -qAt "$@"; }
 if [ -z "$(as_postgres -c "SELECT 1 FROM pg_roles WHERE rolname = 'sa'")" ]; then
-  as_postgres -c "CREATE ROLE sa LOGIN SUPERUSER PASSWORD '$password'"
+  as_postgres -v password="$password" <<< "CREATE ROLE sa LOGIN SUPERUSER PASSWORD :'password'"
 fi
 if [ -z "$(as_postgres -c "SELECT 1 FROM pg_database WHERE datname = 'sqlserver'")" ]; then
   as_postgres -c "CREATE DATABASE sqlserver OWNER sa"
