@@ -107,8 +107,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
         /// </remarks>
         public static JoinClause Create(string joinMember, BinaryOperator binaryOperator, string parentMember)
         {
-            // ParentType stays null until it is filled in later, so code reading this clause must
-            // not assume ParentType is set.
+            // ParentType stays null; the parser then joins from the current mapping's type.
             return new JoinClause(joinMember, binaryOperator, null, parentMember, null);
         }
 
