@@ -53,7 +53,7 @@ namespace Velletec.Library.DataAccess.Example
 			mapping.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Book.xml"));
 			ObjectDataAccess.ObjectDataAccess books = ObjectDataAccess.ObjectDataAccess.Create(
 				ObjectDataAccessConfiguration.CreateForMSSQL(host, database, login, password, mapping));
-			books.Insert(new Book { Id = 1, Title = "Emma", Year = 1815 });
+			books.Insert(new Book { Id = 1, Title = "Candide", Year = 1759 });
 			books.Insert(new Book { Id = 2, Title = "Dune", Year = 1965 });
 
 			Console.WriteLine("Server time: {0:yyyy-MM-dd HH:mm:ss}", library.GetServerTime());
