@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Npgsql;
-using NpgsqlTypes;
 
 namespace SqlServerStandIn;
 
@@ -53,7 +52,6 @@ sealed class Session(TcpClient client)
 	NpgsqlConnection pg;
 	NpgsqlTransaction transaction;
 	long transactionId;
-	string user;
 	bool fmtOnly, noBrowseTable;
 	Dictionary<string, RpcParameter> variables = new();
 	(byte token, ushort status, ushort command, long count)? pendingDone;
@@ -107,7 +105,7 @@ sealed class Session(TcpClient client)
 	bool Login(byte[] p, TokenWriter tw)
 	{
 		string Field(int at) => Encoding.Unicode.GetString(p, BitConverter.ToUInt16(p, at), BitConverter.ToUInt16(p, at + 2) * 2);
-		user = Field(40);
+		string user = Field(40);
 		var password = new byte[BitConverter.ToUInt16(p, 46) * 2];
 		for (int i = 0; i < password.Length; i++)
 		{
@@ -151,7 +149,7 @@ sealed class Session(TcpClient client)
 			w.Write((byte)1);
 			w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
 			const string program = "Microsoft SQL Server";
-			w.Write((byte)program.Length); w.Write(Encoding.Unicode.GetBytes(program));
+			TokenWriter.BVarChar(w, program);
 			w.Write(new byte[] { 15, 0, 0x07, 0xD0 });
 		});
 		tw.EnvChange(4, TdsStream.PacketSize.ToString(), TdsStream.PacketSize.ToString());
@@ -222,7 +220,7 @@ sealed class Session(TcpClient client)
 		foreach (var (ordinal, parameter) in outputs)
 		{
 			tw.W.Write((byte)0xAC); tw.W.Write((ushort)ordinal);
-			tw.BVarChar(parameter.Name);
+			TokenWriter.BVarChar(tw.W, parameter.Name);
 			tw.W.Write((byte)0x01); tw.W.Write(0u); tw.W.Write((ushort)0x01);
 			parameter.Column.Nullable = true;
 			parameter.Column.WriteTypeInfo(tw.W);

@@ -76,7 +76,8 @@ sealed class TokenWriter
 	public TokenWriter() { W = new BinaryWriter(buffer, Encoding.Unicode); }
 	public byte[] ToArray() => buffer.ToArray();
 
-	public void BVarChar(string s) { s ??= ""; W.Write((byte)s.Length); W.Write(Encoding.Unicode.GetBytes(s)); }
+	/// <summary>B_VARCHAR: a byte count of characters, then UTF-16.</summary>
+	public static void BVarChar(BinaryWriter w, string s) { s ??= ""; w.Write((byte)s.Length); w.Write(Encoding.Unicode.GetBytes(s)); }
 
 	/// <summary>A token with a u16 length: the body is written by fill.</summary>
 	public void WithLength(byte token, Action<BinaryWriter> fill)
@@ -97,8 +98,8 @@ sealed class TokenWriter
 	public void EnvChange(byte type, string newValue, string oldValue) => WithLength(0xE3, w =>
 	{
 		w.Write(type);
-		w.Write((byte)newValue.Length); w.Write(Encoding.Unicode.GetBytes(newValue));
-		w.Write((byte)oldValue.Length); w.Write(Encoding.Unicode.GetBytes(oldValue));
+		BVarChar(w, newValue);
+		BVarChar(w, oldValue);
 	});
 
 	/// <summary>ERROR (0xAA) or INFO (0xAB).</summary>
@@ -198,29 +199,17 @@ sealed class Column
 	public void WriteValue(BinaryWriter w, object value)
 	{
 		if (value is DBNull) value = null;
-		bool fixedForm = IsFixed;
+		// The fixed-size kinds: a length byte (0 for null) unless the column goes in the fixed form.
+		int size = Kind switch { Kind.SmallInt => 2, Kind.Int => 4, Kind.BigInt => 8, Kind.Bit => 1, Kind.Real => 4, Kind.Float => 8, _ => 0 };
+		if (size > 0 && !IsFixed) { if (value == null) { w.Write((byte)0); return; } w.Write((byte)size); }
 		switch (Kind)
 		{
-			case Kind.SmallInt: case Kind.Int: case Kind.BigInt:
-			{
-				int size = Kind == Kind.SmallInt ? 2 : Kind == Kind.Int ? 4 : 8;
-				if (!fixedForm) { if (value == null) { w.Write((byte)0); return; } w.Write((byte)size); }
-				long v = Convert.ToInt64(value);
-				if (size == 2) w.Write((short)v); else if (size == 4) w.Write((int)v); else w.Write(v);
-				return;
-			}
-			case Kind.Bit:
-				if (!fixedForm) { if (value == null) { w.Write((byte)0); return; } w.Write((byte)1); }
-				w.Write((byte)(Convert.ToBoolean(value) ? 1 : 0));
-				return;
-			case Kind.Real:
-				if (!fixedForm) { if (value == null) { w.Write((byte)0); return; } w.Write((byte)4); }
-				w.Write(Convert.ToSingle(value));
-				return;
-			case Kind.Float:
-				if (!fixedForm) { if (value == null) { w.Write((byte)0); return; } w.Write((byte)8); }
-				w.Write(Convert.ToDouble(value));
-				return;
+			case Kind.SmallInt: w.Write(Convert.ToInt16(value)); return;
+			case Kind.Int: w.Write(Convert.ToInt32(value)); return;
+			case Kind.BigInt: w.Write(Convert.ToInt64(value)); return;
+			case Kind.Bit: w.Write((byte)(Convert.ToBoolean(value) ? 1 : 0)); return;
+			case Kind.Real: w.Write(Convert.ToSingle(value)); return;
+			case Kind.Float: w.Write(Convert.ToDouble(value)); return;
 			case Kind.Decimal:
 			{
 				if (value == null) { w.Write((byte)0); return; }
@@ -282,7 +271,7 @@ sealed class Column
 			ushort flags = (ushort)((c.Nullable ? 0x01 : 0) | (c.IsExpression ? 0 : 0x08) | (c.Identity ? 0x10 : 0));
 			w.Write(flags);
 			c.WriteTypeInfo(w);
-			tw.BVarChar(c.Name);
+			TokenWriter.BVarChar(w, c.Name);
 		}
 	}
 
@@ -306,7 +295,7 @@ sealed class Column
 				w.Write((byte)(c.BaseTable == null ? 0 : tables.IndexOf(c.BaseTable) + 1));
 				bool renamed = c.BaseColumn != null && c.BaseColumn != c.Name;
 				w.Write((byte)((c.IsKey ? 0x08 : 0) | (c.IsExpression ? 0x04 : 0) | (renamed ? 0x20 : 0)));
-				if (renamed) { w.Write((byte)c.BaseColumn.Length); w.Write(Encoding.Unicode.GetBytes(c.BaseColumn)); }
+				if (renamed) TokenWriter.BVarChar(w, c.BaseColumn);
 			}
 		});
 	}
@@ -318,8 +307,14 @@ sealed class RpcParameter
 	public string Name;
 	public bool Output;
 	public object Value;  // DBNull for null
-	public NpgsqlDbType DbType;
 	public Column Column;  // how an output value goes back
+	public NpgsqlDbType DbType => Column.Kind switch
+	{
+		Kind.SmallInt => NpgsqlDbType.Smallint, Kind.Int => NpgsqlDbType.Integer, Kind.BigInt => NpgsqlDbType.Bigint,
+		Kind.Bit => NpgsqlDbType.Boolean, Kind.Real => NpgsqlDbType.Real, Kind.Float => NpgsqlDbType.Double,
+		Kind.Decimal => NpgsqlDbType.Numeric, Kind.VarBinaryMax => NpgsqlDbType.Bytea, Kind.Guid => NpgsqlDbType.Uuid,
+		Kind.DateTime2 => NpgsqlDbType.Timestamp, _ => NpgsqlDbType.Text,
+	};
 
 	public static RpcParameter Read(BinaryReader r)
 	{
@@ -332,17 +327,16 @@ sealed class RpcParameter
 		var column = new Column { Name = p.Name };
 		switch (type)
 		{
-			case 0x30: v = (short)r.ReadByte(); p.DbType = NpgsqlDbType.Smallint; column.Kind = Kind.SmallInt; break;
-			case 0x34: v = r.ReadInt16(); p.DbType = NpgsqlDbType.Smallint; column.Kind = Kind.SmallInt; break;
-			case 0x38: v = r.ReadInt32(); p.DbType = NpgsqlDbType.Integer; column.Kind = Kind.Int; break;
-			case 0x7F: v = r.ReadInt64(); p.DbType = NpgsqlDbType.Bigint; column.Kind = Kind.BigInt; break;
-			case 0x32: v = r.ReadByte() != 0; p.DbType = NpgsqlDbType.Boolean; column.Kind = Kind.Bit; break;
-			case 0x3B: v = r.ReadSingle(); p.DbType = NpgsqlDbType.Real; column.Kind = Kind.Real; break;
-			case 0x3E: v = r.ReadDouble(); p.DbType = NpgsqlDbType.Double; column.Kind = Kind.Float; break;
+			case 0x30: v = (short)r.ReadByte(); column.Kind = Kind.SmallInt; break;
+			case 0x34: v = r.ReadInt16(); column.Kind = Kind.SmallInt; break;
+			case 0x38: v = r.ReadInt32(); column.Kind = Kind.Int; break;
+			case 0x7F: v = r.ReadInt64(); column.Kind = Kind.BigInt; break;
+			case 0x32: v = r.ReadByte() != 0; column.Kind = Kind.Bit; break;
+			case 0x3B: v = r.ReadSingle(); column.Kind = Kind.Real; break;
+			case 0x3E: v = r.ReadDouble(); column.Kind = Kind.Float; break;
 			case 0x26: // INTN
 			{
 				int max = r.ReadByte(); int len = r.ReadByte();
-				p.DbType = max switch { 1 or 2 => NpgsqlDbType.Smallint, 4 => NpgsqlDbType.Integer, _ => NpgsqlDbType.Bigint };
 				column.Kind = max switch { 1 or 2 => Kind.SmallInt, 4 => Kind.Int, _ => Kind.BigInt };
 				v = len switch { 0 => null, 1 => (short)r.ReadByte(), 2 => r.ReadInt16(), 4 => r.ReadInt32(), _ => (object)r.ReadInt64() };
 				break;
@@ -350,20 +344,20 @@ sealed class RpcParameter
 			case 0x68: // BITN
 			{
 				r.ReadByte(); int len = r.ReadByte();
-				v = len == 0 ? null : r.ReadByte() != 0; p.DbType = NpgsqlDbType.Boolean; column.Kind = Kind.Bit;
+				v = len == 0 ? null : r.ReadByte() != 0; column.Kind = Kind.Bit;
 				break;
 			}
 			case 0x6D: // FLTN
 			{
 				int max = r.ReadByte(); int len = r.ReadByte();
-				p.DbType = max == 4 ? NpgsqlDbType.Real : NpgsqlDbType.Double; column.Kind = max == 4 ? Kind.Real : Kind.Float;
+				column.Kind = max == 4 ? Kind.Real : Kind.Float;
 				v = len == 0 ? null : len == 4 ? r.ReadSingle() : (object)r.ReadDouble();
 				break;
 			}
 			case 0x6E: // MONEYN
 			{
 				r.ReadByte(); int len = r.ReadByte();
-				p.DbType = NpgsqlDbType.Numeric; column.Kind = Kind.Decimal; column.Precision = 19; column.Scale = 4;
+				column.Kind = Kind.Decimal; column.Precision = 19; column.Scale = 4;
 				if (len == 0) v = null;
 				else if (len == 4) v = r.ReadInt32() / 10000m;
 				else { long high = r.ReadInt32(); long low = r.ReadUInt32(); v = ((high << 32) | low) / 10000m; }
@@ -372,7 +366,7 @@ sealed class RpcParameter
 			case 0x6A: case 0x6C: // DECIMALN, NUMERICN
 			{
 				r.ReadByte(); byte precision = r.ReadByte(); byte scale = r.ReadByte(); int len = r.ReadByte();
-				p.DbType = NpgsqlDbType.Numeric; column.Kind = Kind.Decimal; column.Precision = precision; column.Scale = scale;
+				column.Kind = Kind.Decimal; column.Precision = precision; column.Scale = scale;
 				if (len == 0) { v = null; break; }
 				bool positive = r.ReadByte() == 1;
 				var raw = r.ReadBytes(len - 1);
@@ -384,7 +378,7 @@ sealed class RpcParameter
 			case 0x6F: // DATETIMN
 			{
 				r.ReadByte(); int len = r.ReadByte();
-				p.DbType = NpgsqlDbType.Timestamp; column.Kind = Kind.DateTime2;
+				column.Kind = Kind.DateTime2;
 				if (len == 0) v = null;
 				else if (len == 4) { int days = r.ReadUInt16(); int minutes = r.ReadUInt16(); v = new DateTime(1900, 1, 1).AddDays(days).AddMinutes(minutes); }
 				else { int days = r.ReadInt32(); uint ticks = r.ReadUInt32(); v = new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(ticks * 10000000.0 / 300)); }
@@ -393,14 +387,14 @@ sealed class RpcParameter
 			case 0x28: // DATEN
 			{
 				int len = r.ReadByte();
-				p.DbType = NpgsqlDbType.Timestamp; column.Kind = Kind.DateTime2;
+				column.Kind = Kind.DateTime2;
 				v = len == 0 ? null : DateTime.MinValue.AddDays(ReadUInt24(r));
 				break;
 			}
 			case 0x2A: case 0x2B: // DATETIME2N, DATETIMEOFFSETN
 			{
 				byte scale = r.ReadByte(); int len = r.ReadByte();
-				p.DbType = NpgsqlDbType.Timestamp; column.Kind = Kind.DateTime2;
+				column.Kind = Kind.DateTime2;
 				if (len == 0) { v = null; break; }
 				int timeLength = scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
 				var timeBytes = r.ReadBytes(timeLength).Concat(new byte[8]).ToArray();
@@ -414,7 +408,7 @@ sealed class RpcParameter
 			case 0x24: // GUIDN
 			{
 				r.ReadByte(); int len = r.ReadByte();
-				p.DbType = NpgsqlDbType.Uuid; column.Kind = Kind.Guid;
+				column.Kind = Kind.Guid;
 				v = len == 0 ? null : new Guid(r.ReadBytes(16));
 				break;
 			}
@@ -422,7 +416,6 @@ sealed class RpcParameter
 			{
 				bool unicode = type is 0xE7 or 0xEF;
 				ushort max = r.ReadUInt16(); r.ReadBytes(5);
-				p.DbType = NpgsqlDbType.Text;
 				column.Kind = max == 0xFFFF || max > 8000 ? Kind.NVarCharMax : Kind.NVarChar;
 				column.Length = unicode ? max / 2 : max;
 				var bytes = max == 0xFFFF ? ReadPlp(r) : ReadUShortLength(r);
@@ -432,7 +425,7 @@ sealed class RpcParameter
 			case 0xA5: case 0xAD: // BIGVARBINARY, BIGBINARY
 			{
 				ushort max = r.ReadUInt16();
-				p.DbType = NpgsqlDbType.Bytea; column.Kind = Kind.VarBinaryMax;
+				column.Kind = Kind.VarBinaryMax;
 				v = max == 0xFFFF ? ReadPlp(r) : ReadUShortLength(r);
 				break;
 			}
@@ -442,8 +435,8 @@ sealed class RpcParameter
 				if (type != 0x22) r.ReadBytes(5);
 				int len = r.ReadInt32();
 				var bytes = len < 0 ? null : r.ReadBytes(len);
-				if (type == 0x22) { p.DbType = NpgsqlDbType.Bytea; column.Kind = Kind.VarBinaryMax; v = bytes; }
-				else { p.DbType = NpgsqlDbType.Text; column.Kind = Kind.NVarCharMax; v = bytes == null ? null : type == 0x63 ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes); }
+				if (type == 0x22) { column.Kind = Kind.VarBinaryMax; v = bytes; }
+				else { column.Kind = Kind.NVarCharMax; v = bytes == null ? null : type == 0x63 ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes); }
 				break;
 			}
 			default:
