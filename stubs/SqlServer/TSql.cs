@@ -331,20 +331,27 @@ static class TSql
 		return next < tokens.Count && (tokens[next].Is("FMTONLY") || tokens[next].Is("NO_BROWSETABLE"));
 	}
 
-	/// <summary>SELECT [DISTINCT] TOP n ... becomes SELECT [DISTINCT] ... LIMIT n at the same depth.</summary>
+	/// <summary>
+	/// SELECT [DISTINCT] TOP n ... becomes SELECT [DISTINCT] ... LIMIT n at the same depth. As on SQL
+	/// Server, a subquery may have an ORDER BY only with a TOP.
+	/// </summary>
 	static void ApplyTop(List<Token> tokens)
 	{
 		var pending = new Dictionary<int, string>();
+		var subqueries = new HashSet<int>();
 		int depth = 0;
 		for (int i = 0; i < tokens.Count; i++)
 		{
 			var t = tokens[i];
-			if (t.IsSym("(")) depth++;
+			if (t.IsSym("(")) { depth++; if (NextSignificant(tokens, i + 1) is var n && n < tokens.Count && tokens[n].Is("SELECT")) subqueries.Add(depth); }
 			else if (t.IsSym(")"))
 			{
 				if (pending.Remove(depth, out var limit)) { tokens.Insert(i, new Token(T.Word, " LIMIT " + limit + " ", t.Line)); i++; }
+				subqueries.Remove(depth);
 				depth--;
 			}
+			else if (t.Is("ORDER") && t.Type == T.Word && subqueries.Contains(depth) && !pending.ContainsKey(depth))
+				throw new FormatException("The ORDER BY clause is invalid in subqueries unless TOP is also specified.");
 			else if (t.Is("TOP") && t.Type == T.Word)
 			{
 				int previous = PreviousSignificant(tokens, i - 1);
