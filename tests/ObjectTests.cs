@@ -31,11 +31,13 @@ namespace Velletec.Library.DataAccess.Tests
 		public void InitializeObject() { Initialized = true; }
 	}
 
-	// Key and member in public fields.
+	// Key and members in public fields, in a table whose name has a space.
 	public class Tag
 	{
 		public int Id;
 		public string Label;
+		public short Rank;
+		public float? Weight;
 	}
 
 	public class Employee : Person
@@ -87,10 +89,12 @@ namespace Velletec.Library.DataAccess.Tests
       <join column='CityId' type='Velletec.Library.DataAccess.Tests.City'/>
     </joins>
   </type>
-  <type name='Velletec.Library.DataAccess.Tests.Tag' tableName='j10_tag' primaryKeyMember='Id'>
+  <type name='Velletec.Library.DataAccess.Tests.Tag' tableName='j10 tag' primaryKeyMember='Id'>
     <mappings>
       <mapping member='Id' column='Id' dbType='Int32'/>
       <mapping member='Label' column='Label' dbType='String' size='50'/>
+      <mapping member='Rank' column='Rank' dbType='Int16'/>
+      <mapping member='Weight' column='Weight' dbType='Double'/>
     </mappings>
   </type>
   <type name='Velletec.Library.DataAccess.Tests.Employee' extends='Velletec.Library.DataAccess.Tests.Person'>
@@ -115,11 +119,11 @@ namespace Velletec.Library.DataAccess.Tests
 
 		public ObjectTests()
 		{
-			TestServer.Run("DROP TABLE IF EXISTS j10_person; DROP TABLE IF EXISTS j10_city; DROP TABLE IF EXISTS j10_tag");
+			TestServer.Run("DROP TABLE IF EXISTS j10_person; DROP TABLE IF EXISTS j10_city; DROP TABLE IF EXISTS [j10 tag]");
 			TestServer.Run("CREATE TABLE j10_city (Id int NOT NULL PRIMARY KEY, Name nvarchar(50) NULL)");
 			TestServer.Run("CREATE TABLE j10_person (Id int NOT NULL PRIMARY KEY, Name nvarchar(50) NULL, Age int NULL, CityId int NULL, " +
 				"Created datetime NULL DEFAULT (getdate()), Salary decimal(10, 2) NULL)");
-			TestServer.Run("CREATE TABLE j10_tag (Id int NOT NULL PRIMARY KEY, Label nvarchar(50) NULL)");
+			TestServer.Run("CREATE TABLE [j10 tag] (Id int NOT NULL PRIMARY KEY, Label nvarchar(50) NULL, Rank smallint NULL, Weight float NULL)");
 		}
 
 		void AddPeople()
@@ -176,8 +180,13 @@ namespace Velletec.Library.DataAccess.Tests
 		[Fact]
 		public void PublicFields_AreInsertedReadAndDeleted()
 		{
-			Assert.Equal(1, access.Insert(new Tag { Id = 1, Label = "red" }));
-			Assert.Equal("red", access.GetById<Tag>(1).Label);
+			Assert.Equal(1, access.Insert(new Tag { Id = 1, Label = "red", Rank = 2, Weight = 1.5f }));
+			Tag red = access.GetById<Tag>(1);
+			Assert.Equal("red", red.Label);
+			Assert.Equal(2, red.Rank);
+			Assert.Equal(1.5f, red.Weight);
+			Assert.Equal(1, access.Save(new Tag { Id = 2, Label = "blue" }));
+			Assert.Equal(1, access.Delete(new Tag { Id = 2 }));
 			Assert.Equal(1, access.Delete(new Tag { Id = 1 }));
 			Assert.Equal(0, access.CountAll<Tag>());
 		}
@@ -281,6 +290,7 @@ namespace Velletec.Library.DataAccess.Tests
 			AddPeople();
 			Dictionary<string, OrderDirections> byName = new Dictionary<string, OrderDirections> { { "Name", OrderDirections.Desc } };
 			Assert.Equal(new[] { 3, 2, 1, 4 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byName))));
+			Assert.True(access.ExistsByCriteria<Person>(Constraint.CreateRoot(byName)));
 			Assert.Equal(new[] { 2, 1 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byName, 1, 2))));
 			Assert.Equal(new[] { 3, 2 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byName, 0, 2))));
 			Assert.Equal(new[] { 1, 4 }, Ids(access.GetAllByCriteria<Person>(Constraint.CreateRoot(byName, 2, 5,

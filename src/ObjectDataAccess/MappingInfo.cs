@@ -1,6 +1,7 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Reflection;
 
 namespace Velletec.Library.DataAccess.ObjectDataAccess
@@ -18,7 +19,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
         /// </summary>
         static volatile object _locker = new object();
         static List<XmlDocument> _mappingXmlDocumentList = new List<XmlDocument>();
-        static Dictionary<Type, MappingInfo> _mappings = new Dictionary<Type, MappingInfo>();
+        static ConcurrentDictionary<Type, MappingInfo> _mappings = new ConcurrentDictionary<Type, MappingInfo>();
 
         internal Dictionary<string, MemberMapping> _memberMappings = new Dictionary<string, MemberMapping>();
         internal Dictionary<Type, JoinMapping> _joinMapping = new Dictionary<Type, JoinMapping>();
@@ -42,8 +43,8 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
             {
                 throw new ObjectDataAccessException("Xml document with mapping information is not set. Use MappingXmlDocument property.");
             }
-            // The cache dictionary is read outside the lock, so these reads can race with an Add
-            // from another thread.
+            // The cache is read outside the lock; a concurrent dictionary keeps those reads safe
+            // while another thread adds.
             if (!_mappings.ContainsKey(type))
             {
                 lock ("GetMappingInfo_LockToken")
@@ -53,7 +54,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                         // Construction happens inside the lock. An "extends" attribute re-enters
                         // GetMappingInfo on the same thread, and the lock is re-entrant, so this
                         // does not deadlock. Circular "extends" chains would recurse without end.
-                        _mappings.Add(type, new MappingInfo(type));
+                        _mappings.TryAdd(type, new MappingInfo(type));
                     }
                 }
             }
@@ -116,7 +117,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                         //<join column="CITY_ID" type="Model.City" />
                         foreach (XmlNode joinNode in subNode.ChildNodes)
                         {
-                            string typeName = string.Empty;
+                            string typeName = null;
                             string column = joinNode.Attributes["column"].Value;
                             try
                             {
@@ -127,8 +128,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                             }
                             catch (Exception ex)
                             {
-                                // typeName starts as an empty string, so a missing type attribute
-                                // yields an empty name in the message rather than "<unknown>".
+                                // A missing type attribute leaves typeName null, shown as "<unknown>".
                                 string message = string.Format("Error occured in mapping xml file. Cannot find type {0}.", typeName == null ? "<unknown>" : typeName);
                                 throw new ObjectDataAccessException(message, ex);
                             }
@@ -139,16 +139,17 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                 if (typeNode.Attributes["extends"] != null)
                 {   //Copy mapping of base class...
                     // Base mappings are copied after the type's own entries are added. A member or
-                    // join defined both here and in the base type makes Add throw instead of
-                    // overriding.
+                    // join defined both here and in the base type keeps this type's mapping.
                     MappingInfo mi = GetMappingInfo(GetForeignType(type, typeNode.Attributes["extends"].Value));
                     foreach (Type t in mi._joinMapping.Keys)
                     {
-                        _joinMapping.Add(t, mi._joinMapping[t]);
+                        if (!_joinMapping.ContainsKey(t))
+                            _joinMapping.Add(t, mi._joinMapping[t]);
                     }
                     foreach (string s in mi._memberMappings.Keys)
                     {
-                        _memberMappings.Add(s, mi._memberMappings[s]);
+                        if (!_memberMappings.ContainsKey(s))
+                            _memberMappings.Add(s, mi._memberMappings[s]);
                     }
                     _tableName = mi.TableName;
                     _primaryKeyMember = mi.PrimaryKeyMember;

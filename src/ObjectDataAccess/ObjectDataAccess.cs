@@ -322,9 +322,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
             if (DBNull.Value.Equals(value))
                 return (null);
 
-            // Checked on the declared type, so float? members skip this and receive the reader's
-            // value unchanged.
-            if (valueType == typeof(float))
+            if (valueType == typeof(float) || valueType == typeof(float?))
             {
                 value = Convert.ToSingle(value);
             }
@@ -342,8 +340,8 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
             }
 
             // Int16 values are widened to Int32, so a smallint column fits an int member; a short
-            // member would then fail in SetValue.
-            if (value.GetType() == typeof(Int16))
+            // member keeps them.
+            if (value.GetType() == typeof(Int16) && underlyingType != typeof(Int16))
                 value = Convert.ToInt32(value);
 
             return value;

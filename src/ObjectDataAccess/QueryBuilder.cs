@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Text;
 using System.Reflection;
 
@@ -46,24 +47,25 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
             ConstraintParser parser = new ConstraintParser(mappingInfo, constraint);
             parser.Parse(false);
 
-            // Only tests whether a row matches, so the query returns one row or none.
+            // Only tests whether a row matches, so the query returns one row or none. The order is
+            // left out: SQL Server refuses an ORDER BY in a subquery without TOP.
             string commandText = string.Format(
-                "SELECT 1 WHERE EXISTS (SELECT 1 FROM {0} {1} {2} {3})",
-                parser.TableText, parser.JoinText, parser.WhereText, parser.OrderText);
+                "SELECT 1 WHERE EXISTS (SELECT 1 FROM {0} {1} {2})",
+                parser.TableText, parser.JoinText, parser.WhereText);
             return new CommandDefinition(commandText, parser.ParameterCollection);
         }
 
         /// <summary>
         /// One lock per cache guards adding entries. Reads by ContainsKey and the indexer are done
-        /// outside the lock.
+        /// outside the lock, which concurrent dictionaries allow.
         /// </summary>
         private volatile static object _insertCacheLocker = new Object();
         private volatile static object _updateCacheLocker = new Object();
         private volatile static object _saveCacheLocker = new Object();
 
-        private static Dictionary<string, CommandDefinition> _insertCommandsCache = new Dictionary<string, CommandDefinition>();
-        private static Dictionary<string, CommandDefinition> _updateCommandsCache = new Dictionary<string, CommandDefinition>();
-        private static Dictionary<string, CommandDefinition> _saveCommandsCache = new Dictionary<string, CommandDefinition>();
+        private static ConcurrentDictionary<string, CommandDefinition> _insertCommandsCache = new ConcurrentDictionary<string, CommandDefinition>();
+        private static ConcurrentDictionary<string, CommandDefinition> _updateCommandsCache = new ConcurrentDictionary<string, CommandDefinition>();
+        private static ConcurrentDictionary<string, CommandDefinition> _saveCommandsCache = new ConcurrentDictionary<string, CommandDefinition>();
 
         /// <summary>
         /// The SQL text is cached per runtime type's full name. The first object of a type fixes
@@ -87,7 +89,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                 lock (_insertCacheLocker)
                 {
                     if (!_insertCommandsCache.ContainsKey(fullName))
-                        _insertCommandsCache.Add(fullName, commandDefinition);
+                        _insertCommandsCache.TryAdd(fullName, commandDefinition);
                 }
             }
             // Cloning keeps the cached parameter collection from being changed by this call's
@@ -133,7 +135,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                 lock (_updateCacheLocker)
                 {
                     if (!_updateCommandsCache.ContainsKey(fullName))
-                        _updateCommandsCache.Add(fullName, commandDefinition);
+                        _updateCommandsCache.TryAdd(fullName, commandDefinition);
                 }
             }
             CommandDefinition commandDefinitionClone = _updateCommandsCache[fullName].Clone();
@@ -186,7 +188,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                 }
                 string sets = sb.ToString();
                 string where = String.Format("[{0}] = {1}", columnNames[idIndex], parameterNames[idIndex]);
-                string determinePKCommand = String.Format("SELECT 1 FROM {0} WHERE [{1}] = {2}",
+                string determinePKCommand = String.Format("SELECT 1 FROM [{0}] WHERE [{1}] = {2}",
                     mappingInfo.TableName,
                     columnNames[idIndex],
                     parameterNames[idIndex]);
@@ -198,7 +200,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                 lock (_saveCacheLocker)
                 {
                     if (!_saveCommandsCache.ContainsKey(fullName))
-                        _saveCommandsCache.Add(fullName, commandDefinition);
+                        _saveCommandsCache.TryAdd(fullName, commandDefinition);
                 }
             }
             CommandDefinition commandDefinitionClone = _saveCommandsCache[fullName].Clone();
