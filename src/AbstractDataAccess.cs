@@ -451,8 +451,15 @@ namespace Velletec.Library.DataAccess
 						if (overwrite)
 						{
 							this.Transaction.ConcurrencyOverwrite = true;
-							forceUpdate(commandBuilder, adapter, table);
-							Commit();
+							try
+							{
+								forceUpdate(commandBuilder, adapter, table, ex.Row);
+								Commit();
+							}
+							catch (Exception forceException)
+							{
+								Rollback(forceException);
+							}
 						}
 						else
 						{
@@ -475,16 +482,20 @@ namespace Velletec.Library.DataAccess
 		}
 
 		/// <summary>
-		/// Updates one row at a time and clears each row's conflict error, so a single failing row
-		/// does not stop the remaining rows from being saved.
+		/// Updates one row at a time, from the conflicting row on, and clears each row's conflict
+		/// error, so a single failing row does not stop the remaining rows from being saved. The rows
+		/// before it, in table order, were saved by the first update and are not sent again.
 		/// </summary>
-		private void forceUpdate(DbCommandBuilder dbCommandBuilder, DbDataAdapter dbDataAdapter, ExtendedDataTable dataTable)
+		private void forceUpdate(DbCommandBuilder dbCommandBuilder, DbDataAdapter dbDataAdapter, ExtendedDataTable dataTable, DataRow conflictRow)
 		{
 			dbCommandBuilder.ConflictOption = ConflictOption.OverwriteChanges;
 			preperDbAdapterToForceUpdate(dbDataAdapter, dataTable.CommandDefinition);
 
+			int firstRow = dataTable.Rows.IndexOf(conflictRow);
 			foreach (DataRow row in dataTable.Rows)
 			{
+				if (dataTable.Rows.IndexOf(row) < firstRow)
+					continue;
 				try
 				{
 					dbDataAdapter.Update(new DataRow[] { row });

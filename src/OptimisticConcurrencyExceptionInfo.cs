@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 namespace Velletec.Library.DataAccess {
 	/// <summary>
@@ -7,7 +8,7 @@ namespace Velletec.Library.DataAccess {
 	/// callers then share one handler.
 	/// </summary>
 	public class ConcurrencyExceptionHandler {
-		private static Dictionary<Guid, ConcurrencyExceptionHandler> _instances = new Dictionary<Guid, ConcurrencyExceptionHandler>();
+		private static ConcurrentDictionary<Guid, ConcurrencyExceptionHandler> _instances = new ConcurrentDictionary<Guid, ConcurrencyExceptionHandler>();
 		public static InstanceIdDelegate InstanceIdProvider;
 		public event ConcurrencyExceptionEventHandler ConcurrencyOccured;
 
@@ -25,10 +26,8 @@ namespace Velletec.Library.DataAccess {
 				Guid instanceId = Guid.Empty;
 				if (InstanceIdProvider != null)
 					instanceId = InstanceIdProvider();
-				// The static dictionary has no lock, so concurrent first access can race.
-				if (!_instances.ContainsKey( instanceId ))
-					_instances.Add( instanceId, new ConcurrencyExceptionHandler() );
-				return _instances[instanceId];
+				// GetOrAdd gives every caller the one handler stored for the id.
+				return _instances.GetOrAdd( instanceId, id => new ConcurrencyExceptionHandler() );
 			}
 		}
 

@@ -142,6 +142,16 @@ namespace Velletec.Library.DataAccess.Tests
 				access.UpdateTable(Conflict(Keys.All));
 				Assert.Equal("second,two,three", Names());
 
+				// A row saved before the conflicting one is not sent again.
+				DataTable withNewRow = Conflict(Keys.All);
+				withNewRow.Rows[0]["Name"] = "again";
+				DataRow nine = withNewRow.NewRow();
+				nine.ItemArray = new object[] { 9, "nine", 90 };
+				withNewRow.Rows.InsertAt(nine, 0);
+				access.UpdateTable(withNewRow);
+				Assert.Equal("again,two,three,nine", Names());
+				TestServer.Run("DELETE FROM j3_items WHERE Id = @p0", 9);
+
 				decision = ConcurrencyExceptionEventArgs.Decisions.Discard;
 				access.UpdateTable(Conflict(Keys.All));
 				Assert.Equal("first,two,three", Names());
@@ -151,7 +161,7 @@ namespace Velletec.Library.DataAccess.Tests
 				Assert.Equal("second,two,three", Names());
 
 				Assert.Throws<DataAccessException>(() => access.UpdateTable(Conflict(Keys.Blind, "blind")));
-				access.Rollback(null, false);
+				Assert.Throws<TransactionException>(() => access.Commit());
 			}
 			finally
 			{
