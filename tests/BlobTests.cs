@@ -14,6 +14,13 @@ namespace Velletec.Library.DataAccess.Tests
 		static readonly byte[] Data = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7 + 3)).ToArray();
 		static readonly byte[] Other = Enumerable.Range(0, 300).Select(i => (byte)(255 - i)).ToArray();
 
+		/// <summary>A stream whose Read hands over at most ten bytes, as a network stream may.</summary>
+		class ShortReads : MemoryStream
+		{
+			public ShortReads(byte[] bytes) : base(bytes) { }
+			public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 10)); }
+		}
+
 		static Guid NewRow()
 		{
 			Guid id = Guid.NewGuid();
@@ -53,7 +60,11 @@ namespace Velletec.Library.DataAccess.Tests
 		[Fact]
 		public void ColumnBlob_IsWrittenAndReadInChunks()
 		{
-			WritesAndReadsInChunks(new BlobAccess.BlobAccess(Normal()), NewRow());
+			BlobAccess.BlobAccess blobs = new BlobAccess.BlobAccess(Normal());
+			Guid id = NewRow();
+			WritesAndReadsInChunks(blobs, id);
+			blobs.WriteStream(id, new ShortReads(Other));
+			Assert.Equal(Other, blobs.ReadArray(id));
 		}
 
 		[Fact]

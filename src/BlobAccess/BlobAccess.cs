@@ -144,8 +144,10 @@ namespace Velletec.Library.DataAccess.BlobAccess
             while (totalRead < blob.Length)
             {
                 byte[] buffer = new byte[Math.Min(blob.Length - totalRead, this._blobAccessConfiguration.ChunkSize)];
-                // The bytes read are not checked; a short read still sends a full-size buffer.
-                blob.Read(buffer, 0, buffer.Length);
+                // A stream may hand over fewer bytes than asked for, so the buffer is read until full.
+                int read = 0, count;
+                while (read < buffer.Length && (count = blob.Read(buffer, read, buffer.Length - read)) > 0)
+                    read += count;
                 // A null offset appends each chunk in order, so the chunks must be written in
                 // stream order.
                 this._blobAccessDAL.Write(id, null, 0, buffer);
