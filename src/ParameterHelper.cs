@@ -38,13 +38,14 @@ namespace Velletec.Library.DataAccess {
 		}
 
 		/// <summary>
-		/// Copies output values back into parameters with the same name; DBNull becomes null, and
+		/// Copies output, input-output and return values back into parameters with the same name;
+		/// DBNull becomes null, and
 		/// names with no match are ignored.
 		/// </summary>
 		internal static void FillOutputParameters(ParameterCollection parameters, DbParameterCollection dbParameters) {
 			if (dbParameters != null) {
 				foreach (DbParameter dbParameter in dbParameters) {
-					if (dbParameter.Direction == ParameterDirection.Output) {
+					if (dbParameter.Direction != ParameterDirection.Input) {
 						string key = dbParameter.ParameterName;
 						if (parameters.Contains( key )) {
 							if (dbParameter.Value == DBNull.Value)

@@ -62,6 +62,9 @@ namespace Velletec.Library.DataAccess.Tests
 			total.Set(Params.Total, null, DbType.Int32, 0, ParameterDirection.Output);
 			access.ExecuteNonQuery(Keys.Total);
 			Assert.Equal(2, total[Params.Total].Value);
+			total.Set(Params.Total, 5, DbType.Int32, 0, ParameterDirection.InputOutput);
+			access.ExecuteNonQuery(Keys.Total);
+			Assert.Equal(2, total[Params.Total].Value);
 		}
 
 		[Fact]
