@@ -34,6 +34,7 @@ namespace Velletec.Library.DataAccess.Tests
 
 			ObjectDataAccessConfiguration objectConfig = ObjectDataAccessConfiguration.CreateForMSSQL("srv", "app", "bob", "pw", mapping);
 			Assert.Equal(UserAndPassword, objectConfig.ConnectionString);
+			Assert.DoesNotContain("=pw", objectConfig.ToString());
 		}
 
 		[Fact]

@@ -74,9 +74,15 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
 		}
 		#endregion
 
+		/// <summary>
+		/// The password is left out, so the text can be logged or shown.
+		/// </summary>
 		public override string ToString()
 		{
-			return string.Format("ObjectDataAccessConfiguration. ConnectionString={0}", ConnectionString);
+			System.Data.Common.DbConnectionStringBuilder builder = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = ConnectionString };
+			builder.Remove("password");
+			builder.Remove("pwd");
+			return string.Format("ObjectDataAccessConfiguration. ConnectionString={0}", builder.ConnectionString);
 		}
 	}
 }
