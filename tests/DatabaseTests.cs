@@ -96,10 +96,10 @@ namespace Velletec.Library.DataAccess.Tests
 			}
 			MSSQLDBCreator.CreateDatabase(TestServer.Host, TestServer.Login, TestServer.Password, Database, Application);
 			SqlConnection.ClearAllPools();
-			Zip("start.script.script", "PRINT 'starting'");
+			Zip("start.script", "PRINT 'starting'");
 			Zip("001.script", "CREATE TABLE j9_log (Step nvarchar(20) NULL)\nGO\nINSERT INTO j9_log (Step) VALUES ('one')\nUPDATE AppProperty SET app_PropertyValue = '1' WHERE app_PropertyName = 'DbVersion'");
 			Zip("002.script", "INSERT INTO j9_log (Step) VALUES ('two')\n  go  \nUPDATE AppProperty SET app_PropertyValue = '2' WHERE app_PropertyName = 'DbVersion'");
-			Zip("end.script.script", "INSERT INTO j9_log (Step) VALUES ('end')");
+			Zip("end.script", "INSERT INTO j9_log (Step) VALUES ('end')");
 		}
 
 		public void Dispose()
@@ -213,8 +213,8 @@ namespace Velletec.Library.DataAccess.Tests
 		[Fact]
 		public void ZipFilesProvider_PasswordPreCommandAndAnotherPath()
 		{
-			File.Delete(Path.Combine(folder, "start.script.script"));
-			File.Delete(Path.Combine(folder, "end.script.script"));
+			File.Delete(Path.Combine(folder, "start.script"));
+			File.Delete(Path.Combine(folder, "end.script"));
 			File.Delete(Path.Combine(folder, "002.script"));
 			Zip("001.script", "CREATE TABLE j9_log (Step nvarchar(20) NULL)\nGO\nUPDATE AppProperty SET app_PropertyValue = '1' WHERE app_PropertyName = 'DbVersion'", "secret");
 			provider.ZipPassword = "secret";

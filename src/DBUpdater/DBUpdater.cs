@@ -177,32 +177,37 @@ namespace Velletec.Library.DataAccess.DBUpdater {
 			long currentLine = 0;
 			long lastGoLine = 0;
 			if (textReader != null) {
-				string line = null;
-				StringBuilder currentCommand = new StringBuilder();
-				while ((line = textReader.ReadLine()) != null) {
-					currentLine++;
-					// Lines are gathered until a separator; the separator line itself is never
-					// sent to the server.
-					if (!regex.IsMatch( line )) {
-						currentCommand.AppendLine( line );
-					}
-					else {
-						executeCommand( key, currentCommand, lastGoLine );
-						lastGoLine = currentLine;
-						currentCommand = new StringBuilder();
-						// Cancellation is checked only after a whole batch, so a batch that has
-						// started always finishes first.
-						if (onProgress( startLine + currentLine, maxLines )) {
-							throw new DBUpdaterOperationCanceledException( "Operation canceled." );
+				try {
+					string line = null;
+					StringBuilder currentCommand = new StringBuilder();
+					while ((line = textReader.ReadLine()) != null) {
+						currentLine++;
+						// Lines are gathered until a separator; the separator line itself is never
+						// sent to the server.
+						if (!regex.IsMatch( line )) {
+							currentCommand.AppendLine( line );
+						}
+						else {
+							executeCommand( key, currentCommand, lastGoLine );
+							lastGoLine = currentLine;
+							currentCommand = new StringBuilder();
+							// Cancellation is checked only after a whole batch, so a batch that has
+							// started always finishes first.
+							if (onProgress( startLine + currentLine, maxLines )) {
+								throw new DBUpdaterOperationCanceledException( "Operation canceled." );
+							}
 						}
 					}
-				}
 
-				// The text after the last separator still has to run, since scripts need not end
-				// with "go".
-				executeCommand( key, currentCommand, lastGoLine );
-				onProgress( startLine + currentLine, maxLines );
-				textReader.Close();
+					// The text after the last separator still has to run, since scripts need not end
+					// with "go".
+					executeCommand( key, currentCommand, lastGoLine );
+					onProgress( startLine + currentLine, maxLines );
+				}
+				finally {
+					// A failing batch or a cancel still closes the script.
+					textReader.Close();
+				}
 			}
 			return currentLine;
 		}

@@ -12,8 +12,8 @@ namespace Velletec.Library.DataAccess.DBUpdater.Providers
     public class ZipFilesProvider : IDBUpdaterProvider
     {
         #region Fields
-        string _startScriptName = "start.script";
-        string _endScriptName = "end.script";
+        string _startScriptName = "start";
+        string _endScriptName = "end";
         string _scriptsFolder = "scripts/";
         string _preCommandScriptText;
 
@@ -99,8 +99,8 @@ namespace Velletec.Library.DataAccess.DBUpdater.Providers
         #region Helper Methods
         /// <summary>
         /// Builds the archive path inside ScriptsFolder from the request. Start and end names get
-        /// ".script" appended, so a StartScriptName of "start.script" becomes
-        /// "start.script.script". Other numbers are padded to three digits: 7 gives "007.script"
+        /// ".script" appended, so the default StartScriptName "start" becomes "start.script".
+        /// Other numbers are padded to three digits: 7 gives "007.script"
         /// and 1234 stays "1234.script". A negative number such as -5 pads to "0-5.script".
         /// </summary>
         private string getDefaultFileName(MissingZipFileEventArgs args)
@@ -196,7 +196,17 @@ namespace Velletec.Library.DataAccess.DBUpdater.Providers
             // The password is set before GetNextEntry so that the first entry can be decrypted. A
             // null password is passed through unchanged.
             zipReader.Password = ZipPassword;
-            ZipEntry entry = zipReader.GetNextEntry();
+            ZipEntry entry;
+            try
+            {
+                entry = zipReader.GetNextEntry();
+            }
+            catch
+            {
+                // A corrupt archive or a wrong password still releases the file handle.
+                zipReader.Close();
+                throw;
+            }
             if (entry == null) //no directory or file
             {
                 // Closing here releases the file handle, because no reader is returned for an
