@@ -117,9 +117,9 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
         public T GetFromCommand<T>(Enum commandKey)
         {
             MappingInfo mi = MappingInfo.GetMappingInfo(typeof(T));
-            CommandDefinition selectAllCd = Commands[commandKey];
+            CommandDefinition selectCd = Commands[commandKey];
 
-            return (getFirst<T>(mi, selectAllCd, false, true));            
+            return (getFirst<T>(mi, selectCd, false, true));            
         }
 
         public T GetFromCommand<T>(CommandDefinition commandDefinition)
@@ -216,9 +216,9 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
         public int Save(object obj)
         {
             MappingInfo mi = MappingInfo.GetMappingInfo(obj.GetType());
-            CommandDefinition selectExistCd = QueryBuilder.CreateSaveCommand(mi, obj);
+            CommandDefinition saveCd = QueryBuilder.CreateSaveCommand(mi, obj);
 
-            return (ExecuteNonQuery(selectExistCd));
+            return (ExecuteNonQuery(saveCd));
         }
 
         /// <summary>
