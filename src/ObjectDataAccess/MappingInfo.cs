@@ -80,10 +80,9 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
                 if (typeNode == null)
                 {
                     //next try to find node of base type...
-                    Type t = type;
                     // Falls back through base classes, so a subclass with no entry of its own
                     // reuses the mapping of its nearest mapped ancestor.
-                    t = t.BaseType;
+                    Type t = type.BaseType;
                     while (t != null && typeNode == null)
                     {
                         typeNode = doc.SelectSingleNode(string.Format("/dm:map/dm:type[@name='{0}']", t.FullName), nsMgr);
@@ -229,8 +228,7 @@ namespace Velletec.Library.DataAccess.ObjectDataAccess
             }
             else
             {
-                Type t = joinType;
-                t = t.BaseType;
+                Type t = joinType.BaseType;
                 while (t != null)
                 {
                     if(_joinMapping.ContainsKey(t))
