@@ -491,11 +491,9 @@ namespace Velletec.Library.DataAccess
 			dbCommandBuilder.ConflictOption = ConflictOption.OverwriteChanges;
 			preperDbAdapterToForceUpdate(dbDataAdapter, dataTable.CommandDefinition);
 
-			int firstRow = dataTable.Rows.IndexOf(conflictRow);
-			foreach (DataRow row in dataTable.Rows)
+			for (int index = Math.Max(dataTable.Rows.IndexOf(conflictRow), 0); index < dataTable.Rows.Count; index++)
 			{
-				if (dataTable.Rows.IndexOf(row) < firstRow)
-					continue;
+				DataRow row = dataTable.Rows[index];
 				try
 				{
 					dbDataAdapter.Update(new DataRow[] { row });
